@@ -1,0 +1,8 @@
+namespace RenvoRia
+{
+    public struct HWInfo
+    {
+        public string BinaryFileName { get; set; }
+        public string HWClassCode;
+    }
+}
