@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using WinISP.BaseClass;
 using XMLSerialization;
+using WinISP.Utilities;
 
 namespace MTK
 {
@@ -872,7 +873,7 @@ namespace MTK
             {
                 byte dataValue = data[i];
                 if (dataValue != 0xFF)
-                    lastFillAddr = i;
+                    lastFillAddr = i + 1;
             }
 
             if ((lastFillAddr & 0xFFF) > 0)
@@ -1172,7 +1173,7 @@ namespace MTK
 
         public static void InitFlashTypeList()
         {
-            string flashlistPath = DLLWrapper.GetCurrDllFolder() + @"\FlashList.xml";
+            string flashlistPath = Path.Combine(DLLWrapper.GetCurrDllFolder(), "FlashList.xml");
             if (File.Exists(flashlistPath))
             {
                 try

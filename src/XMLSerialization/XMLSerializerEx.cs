@@ -69,7 +69,7 @@ namespace XMLSerialization
 
                     memStream.Seek(0, SeekOrigin.Begin);
 
-                    byte[] data = new byte[Convert.ToInt32(memStream.Length) + 1];
+                    byte[] data = new byte[Convert.ToInt32(memStream.Length)];
 
                     memStream.Read(data, 0, data.Length);
 

@@ -9,6 +9,7 @@
 using RenvoRia;
 using MTK;
 using System;
+using WinISP.Utilities;
 namespace WinISP.BaseClass
 {
     internal class I2CCtrlMTKDebugBoard : II2CCtrl

@@ -463,7 +463,7 @@ namespace WinISP.BaseClass
                 }
             }
 
-            string scStr = System.BitConverter.ToString(arrScalerGroup);
+            string scStr = Encoding.ASCII.GetString(arrScalerGroup).TrimEnd('\0');
 
             if (scStr == "MST9U")
             {
