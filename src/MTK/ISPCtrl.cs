@@ -607,8 +607,8 @@ namespace MTK
                     UpdateProgress(_progSize, addr, "Erase flash procedure is Fail. (Write Enable Fail)");
                     return false;
                 }
-                if (!IsProtect || (addr + _progStartAddr < protectSectorFstStartAddr || addr + _progStartAddr > protectSectorFstEndAddr)
-                    && (addr + _progStartAddr < protectSectorSndStartAddr || addr + _progStartAddr > protectSectorSndEndAddr))
+                if (!IsProtect || (protectSectorFstEndAddr == 0 || addr + _progStartAddr < protectSectorFstStartAddr || addr + _progStartAddr > protectSectorFstEndAddr)
+                    && (protectSectorSndEndAddr == 0 || addr + _progStartAddr < protectSectorSndStartAddr || addr + _progStartAddr > protectSectorSndEndAddr))
                 {
                     if (!ISP_SectorErase(addr + _progStartAddr))
                     {
@@ -719,8 +719,8 @@ namespace MTK
                 {
                     getByte = readBuf[cnt];
                     int curAddr = addr + cnt;
-                    if (!IsProtect || (curAddr + _progStartAddr < protectSectorFstStartAddr || curAddr + _progStartAddr > protectSectorFstEndAddr)
-                        && (curAddr + _progStartAddr < protectSectorSndStartAddr || curAddr + _progStartAddr > protectSectorSndEndAddr))
+                    if (!IsProtect || (protectSectorFstEndAddr == 0 || curAddr + _progStartAddr < protectSectorFstStartAddr || curAddr + _progStartAddr > protectSectorFstEndAddr)
+                        && (protectSectorSndEndAddr == 0 || curAddr + _progStartAddr < protectSectorSndStartAddr || curAddr + _progStartAddr > protectSectorSndEndAddr))
                     {
                         if (getByte != 0xFF && pBuf == null)
                         {
@@ -779,8 +779,8 @@ namespace MTK
                 else
                     size = _progSize - addr;
 
-                if (!IsProtect || (addr + _progStartAddr < protectSectorFstStartAddr || addr + _progStartAddr > protectSectorFstEndAddr)
-                   && (addr + _progStartAddr < protectSectorSndStartAddr || addr + _progStartAddr > protectSectorSndEndAddr))
+                if (!IsProtect || (protectSectorFstEndAddr == 0 || addr + _progStartAddr < protectSectorFstStartAddr || addr + _progStartAddr > protectSectorFstEndAddr)
+                   && (protectSectorSndEndAddr == 0 || addr + _progStartAddr < protectSectorSndStartAddr || addr + _progStartAddr > protectSectorSndEndAddr))
                 {
                     Array.Clear(writeBuf, 0, writeBuf.Length);
                     Array.Copy(pBuf, addr, writeBuf, 0, size);
