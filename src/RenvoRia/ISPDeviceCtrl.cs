@@ -21,7 +21,7 @@ namespace RenvoRia
 
             if (!_i2cCtrl.Init())
             {
-                WriteLog("Open: no HID I2C device found on the USB hub.");
+                WriteLog("Open: the USB hub's I2C device could not be opened.");
                 return false;
             }
 

@@ -80,7 +80,8 @@ namespace WinISP.Tests
         [Fact]
         public void ImageKeepsALastByteOn4KBoundary()
         {
-            byte[] file = FirmwareFile.Filled(0x2000, 0xFF);
+            byte[] file = new byte[0x2000];
+            Array.Fill(file, (byte)0xFF);
             file[0x1000] = 0x00;
 
             byte[] image = ISPCtrl.InitBinaryFile(FirmwareFile.Write(file));

@@ -41,12 +41,5 @@ namespace WinISP.Tests
             }
             return path;
         }
-
-        public static byte[] Filled(int length, byte value)
-        {
-            byte[] data = new byte[length];
-            Array.Fill(data, value);
-            return data;
-        }
     }
 }
