@@ -840,14 +840,14 @@ namespace MTK
 
             if (headerInfo == null)
             {
-                using (BinaryReader binReader = new BinaryReader(File.Open(filepath, FileMode.Open)))
+                using (BinaryReader binReader = new BinaryReader(File.OpenRead(filepath)))
                 {
                     data = binReader.ReadBytes((int)binReader.BaseStream.Length);
                 }
             }
             else
             {
-                using (BinaryReader binReader = new BinaryReader(File.Open(filepath, FileMode.Open)))
+                using (BinaryReader binReader = new BinaryReader(File.OpenRead(filepath)))
                 {
                     if (headerInfo.IsHasFileHeader)
                     {
@@ -1052,6 +1052,14 @@ namespace MTK
 
                 case _chipID_TSUMD:
                     _selMTKICType = MTK_ScalerICTypes.TSUMxxD;
+                    break;
+
+                case _chipID_TSUMF:
+                    _selMTKICType = MTK_ScalerICTypes.TSUMxx2;
+                    break;
+
+                case _chipID_TSUMK:
+                    _selMTKICType = MTK_ScalerICTypes.TSUMxxV;
                     break;
 
                 case _chipID_MST8556:

@@ -15,7 +15,7 @@ namespace XMLSerialization
         private const int POOL_BUFFER_SIZE = 25;
         private const int DEFAULT_BUFFER_SIZE = 4096;
 
-        private static Dictionary<Type, XmlSerializer> _pool;
+        private static Dictionary<Type, XmlSerializer> _pool = new Dictionary<Type, XmlSerializer>(POOL_BUFFER_SIZE);
         #endregion
         #endregion
 
@@ -49,8 +49,8 @@ namespace XMLSerialization
                 {
                     Pool.Add(objType, new XmlSerializer(objType));
                 }
+                return Pool[objType];
             }
-            return Pool[objType];
         }
 
         public static void Serialize<T>(T obj, Stream outputStream, SymmetricAlgorithm key)

@@ -33,6 +33,12 @@ namespace WinISP.Tests
             Assert.Equal("1025", header.FWVersion);
             Assert.Contains("ModelName:    MODEL-27", header.HeaderInfo);
             Assert.Contains("bootCodesize:    00020000", header.HeaderInfo);
+
+            // Parsed again, the same object gives the same range, and none after a header without bit 3.
+            Assert.True(header.UpdateHeaderInfo(path));
+            Assert.Equal(0x7A000u, header.SpeacialProtectSectorSt);
+            Assert.True(header.UpdateHeaderInfo(FirmwareFile.Write(new byte[0x100], FirmwareFile.Header("TSUM", 0x20, new byte[] { 0x7A, 0x00, 0x20 }))));
+            Assert.False(header.IsHasAreaProtect);
         }
 
         [Fact]
@@ -74,6 +80,8 @@ namespace WinISP.Tests
             Assert.Equal(8192, image.Length);
             Assert.Equal(0x11, image[4999]);
             Assert.Equal(0xFF, image[5000]);
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(image, ISPCtrl.InitBinaryFile(path, header));
             Assert.Null(ISPCtrl.InitBinaryFile(path + ".missing"));
         }
 

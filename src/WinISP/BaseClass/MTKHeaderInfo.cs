@@ -119,8 +119,8 @@ namespace WinISP.BaseClass
         public uint Addr2ndImgProg;
         public uint BootCodeSize;
         /// <summary>
-        /// Set true once a file is long enough to hold a header, and cleared again when the
-        /// unmasked title does not match.
+        /// Cleared at the start of each parse, set true once a file is long enough to hold a header,
+        /// and cleared again when the unmasked title does not match.
         /// </summary>
         public bool IsHasFileHeader;
         #endregion
@@ -298,12 +298,13 @@ namespace WinISP.BaseClass
 
         /// <summary>
         /// Returns whether a valid header was found. If the file is missing, shorter than 256
-        /// bytes, or has the wrong title, it returns early and the parsed fields keep their earlier
-        /// values.
+        /// bytes, or has the wrong title, it returns early and the other parsed fields keep their
+        /// earlier values.
         /// </summary>
         public  bool UpdateHeaderInfo(string binaryFilePath)
         {
             byte[] arrTemp = new byte[_HeaderSize]; //将预留104（结尾）共256字节
+            IsHasFileHeader = false;
 
             if (!File.Exists(binaryFilePath))
             {
@@ -390,9 +391,13 @@ namespace WinISP.BaseClass
                 _IsDiscardBootArea = false;
             }
 
-            // Protected ranges are decoded only under config bit 3. Each 3-byte field packs a
-            // 20-bit start sector (bytes 0 and 1 plus the low nibble of byte 2) and a 4-bit sector
-            // count in the high nibble of byte 2.
+            // Protected ranges are cleared, then decoded only under config bit 3. Each 3-byte field
+            // packs a 20-bit start sector (bytes 0 and 1 plus the low nibble of byte 2) and a 4-bit
+            // sector count in the high nibble of byte 2.
+            SpeacialProtectSectorSt = 0;
+            SpeacialProtectSectorEnd = 0;
+            SpeacialProtectSector2ndSt = 0;
+            SpeacialProtectSector2ndEnd = 0;
             if ((arrConfig[0] & BIT3) == BIT3)
             {
                 int cnt = 0;
