@@ -53,6 +53,12 @@ namespace WinISP.Tests
             MTKI2CCmds.WriteReg(0x101EF2u, 0x61);
             ISPCtrl.UpdateChipSeriesFromIC();
             Assert.Equal(ISPCtrl.MTK_ScalerICTypes.TSUMxxC, ISPCtrl.ISP_GetMTKScalerICType());
+            MTKI2CCmds.WriteReg(0x101EF2u, 0xA9);
+            ISPCtrl.UpdateChipSeriesFromIC();
+            Assert.Equal(ISPCtrl.MTK_ScalerICTypes.TSUMxx2, ISPCtrl.ISP_GetMTKScalerICType());
+            MTKI2CCmds.WriteReg(0x101EF2u, 0xE3);
+            ISPCtrl.UpdateChipSeriesFromIC();
+            Assert.Equal(ISPCtrl.MTK_ScalerICTypes.TSUMxxV, ISPCtrl.ISP_GetMTKScalerICType());
             MTKI2CCmds.WriteReg(0x101EF2u, 0x00);
             ISPCtrl.UpdateChipSeriesFromIC();
             Assert.Equal(ISPCtrl.MTK_ScalerICTypes.MST9Uxx6, ISPCtrl.ISP_GetMTKScalerICType());
@@ -138,6 +144,9 @@ namespace WinISP.Tests
             MTKI2CCmds.ISP_Exit();
 
             Assert.Equal(image, ReadFlash(0x10000, 0x2000));
+
+            // A block past the hub's 64 KB buffer has its last chunk refused, and fails.
+            Assert.False(MTKI2CCmds.RTK_BlockWriteData(0x10000, 0x10000 + 128, new byte[0x10000 + 128]));
         }
 
         [Fact]
@@ -167,6 +176,15 @@ namespace WinISP.Tests
             {
                 File.Move(hubLib + ".off", hubLib);
             }
+        }
+
+        [Fact]
+        public void CloseReleasesTheDevice()
+        {
+            Assert.True(ISPDeviceCtrl.Open(100));
+            ISPDeviceCtrl.Close();
+
+            Assert.False(MTKI2CCmds.DDC_Write(new byte[] { 0x01 }));
         }
     }
 }

@@ -87,7 +87,7 @@ namespace WinISP.BaseClass
         bool _cfgLogResult = false;
         /// <summary>
         /// Holds the return code of the latest native call in BlockWrite, where zero means success;
-        /// each call overwrites the previous value.
+        /// BlockWrite stops at the first nonzero one.
         /// </summary>
         uint _result;
 
@@ -231,10 +231,16 @@ namespace WinISP.BaseClass
         }
 
         /// <summary>
-        /// Releases the native library only when _pLib holds a handle.
+        /// Closes the device and clears its handle, then releases the native library only when
+        /// _pLib holds a handle.
         /// </summary>
         void II2CCtrl.Close()
         {
+            if (_pDev != IntPtr.Zero)
+            {
+                _closeDevFunc(_dwInst);
+                _pDev = IntPtr.Zero;
+            }
             if (_pLib != IntPtr.Zero)
             {
                 DLLWrapper.FreeLibrary(_pLib);
@@ -256,7 +262,8 @@ namespace WinISP.BaseClass
         }
 
         /// <summary>
-        /// Returns true only when the final status byte is 0 and the last status call returned 0.
+        /// Returns false as soon as the erase, a chunk write or the program command fails; else true
+        /// only when the final status byte is 0 and the last status call returned 0.
         /// </summary>
         unsafe bool II2CCtrl.BlockWrite(int addr, int len, byte[] wrBuf)
         {
@@ -278,7 +285,7 @@ namespace WinISP.BaseClass
                 // Chunk offsets start at 0 whatever addr is, and addr goes to the program command
                 // as its address offset instead; for len 300 the chunks are 128 bytes at 0, 128
                 // bytes at 128 and 44 bytes at 256.
-                for (currAddr = 0; currAddr < len; currAddr += buffer.Length)
+                for (currAddr = 0; currAddr < len && _result == 0; currAddr += buffer.Length)
                 {
                     if ((len - currAddr) >= buffer.Length)
                         currLen = buffer.Length;
@@ -294,6 +301,8 @@ namespace WinISP.BaseClass
 
             }
             ISPDeviceCtrl.WriteLog("_HidI2CBlockWriteFlash result: " + _result.ToString());
+            if (_result != 0)
+                return false;
 
             byte[] arrI2CStatus = new byte[1] { 0x00 };
             const int mark4k = 4096;
@@ -343,6 +352,8 @@ namespace WinISP.BaseClass
                 _result = _HidMSTI2CBlock(_pDev, 0x92, (byte)_speed, (byte)_4kCnt, (uint)addr, 0x00, pVdCmdPool, (byte)(i2CCmdPool.Length));
             }
             ISPDeviceCtrl.WriteLog("_HidMSTI2CBlock result : " + _result.ToString());
+            if (_result != 0)
+                return false;
 
 
             fixed (byte* pI2C_Status = arrI2CStatus)
