@@ -50,18 +50,15 @@ namespace WinISP.Tests
             Assert.Equal(0x5A, MTKI2CCmds.ReadReg((ushort)0x1234));
             Assert.Equal(0xA5, MTKI2CCmds.ReadReg(0x012345u));
 
-            MTKI2CCmds.WriteReg(0x101EF2u, 0x61);
-            ISPCtrl.UpdateChipSeriesFromIC();
-            Assert.Equal(ISPCtrl.MTK_ScalerICTypes.TSUMxxC, ISPCtrl.ISP_GetMTKScalerICType());
-            MTKI2CCmds.WriteReg(0x101EF2u, 0xA9);
-            ISPCtrl.UpdateChipSeriesFromIC();
-            Assert.Equal(ISPCtrl.MTK_ScalerICTypes.TSUMxx2, ISPCtrl.ISP_GetMTKScalerICType());
-            MTKI2CCmds.WriteReg(0x101EF2u, 0xE3);
-            ISPCtrl.UpdateChipSeriesFromIC();
-            Assert.Equal(ISPCtrl.MTK_ScalerICTypes.TSUMxxV, ISPCtrl.ISP_GetMTKScalerICType());
-            MTKI2CCmds.WriteReg(0x101EF2u, 0x00);
-            ISPCtrl.UpdateChipSeriesFromIC();
-            Assert.Equal(ISPCtrl.MTK_ScalerICTypes.MST9Uxx6, ISPCtrl.ISP_GetMTKScalerICType());
+            // An unknown ID, last, falls back to MST9Uxx6, whose registers the steps below use.
+            foreach ((byte id, ISPCtrl.MTK_ScalerICTypes type) in new (byte, ISPCtrl.MTK_ScalerICTypes)[] {
+                (0x61, ISPCtrl.MTK_ScalerICTypes.TSUMxxC), (0xA9, ISPCtrl.MTK_ScalerICTypes.TSUMxx2),
+                (0xE3, ISPCtrl.MTK_ScalerICTypes.TSUMxxV), (0x00, ISPCtrl.MTK_ScalerICTypes.MST9Uxx6) })
+            {
+                MTKI2CCmds.WriteReg(0x101EF2u, id);
+                ISPCtrl.UpdateChipSeriesFromIC();
+                Assert.Equal(type, ISPCtrl.ISP_GetMTKScalerICType());
+            }
 
             MTKI2CCmds.WriteReg(0x428u, 0xFF);
             ISPCtrl.ISP_DisableWritePortect();
