@@ -19,7 +19,7 @@ namespace WinISP.BaseClass
         private String _name;
         private Byte _manufatureID;
         private Byte _memoryTypeID;
-        private Byte _moryDensityID;
+        private Byte _memoryDensityID;
         private Int32 _memorySize;
 
         private List<Byte> _RDSRList;
@@ -42,8 +42,8 @@ namespace WinISP.BaseClass
         }
         public Byte MemoryDensityID
         {
-            get { return _moryDensityID; }
-            set { _moryDensityID = value; }
+            get { return _memoryDensityID; }
+            set { _memoryDensityID = value; }
         }
         public Int32 MemorySize
         {
@@ -70,7 +70,7 @@ namespace WinISP.BaseClass
             _name = "";
             _manufatureID = 0x00;
             _memoryTypeID = 0x00;
-            _moryDensityID = 0x00;
+            _memoryDensityID = 0x00;
             _memorySize = 0x00;
             _RDSRList = new List<byte>();
             _WRSRList = new List<byte>();
@@ -81,7 +81,7 @@ namespace WinISP.BaseClass
             _name = name;
             _manufatureID = ID0;
             _memoryTypeID = ID1;
-            _moryDensityID = ID2;
+            _memoryDensityID = ID2;
             _memorySize = size;
             _RDSRList = new List<byte>();
             _WRSRList = new List<byte>();
@@ -95,7 +95,7 @@ namespace WinISP.BaseClass
             _name = name;
             _manufatureID = ID0;
             _memoryTypeID = ID1;
-            _moryDensityID = ID2;
+            _memoryDensityID = ID2;
             _memorySize = size;
             _RDSRList = rdsrLst;
             _WRSRList = wrsrLst;
