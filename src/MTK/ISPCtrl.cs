@@ -549,7 +549,7 @@ namespace MTK
 
         public static bool ISP_Erase()
         {
-            int eraseSize = 0x10000;
+            int eraseSize = _blockSize;
 
             UpdateProgress(_progSize, 0, "Erasing...");
 
@@ -563,7 +563,7 @@ namespace MTK
                     return false;
                 }
 
-                if ((_progSize - addr) >= 0x10000)
+                if ((_progSize - addr) >= _blockSize)
                 {
                     if (!ISP_BlockErase(addr + _progStartAddr))
                     {
@@ -571,7 +571,7 @@ namespace MTK
                         return false;
                     }
 
-                    eraseSize = 0x10000;
+                    eraseSize = _blockSize;
                 }
                 else
                 {
