@@ -213,7 +213,7 @@ namespace WinISP.BaseClass
             //OR all commannds for 4 byte
             for (int i = 0; i < cmdLen; i++)
             {
-                cmdval = (uint)wrCmds[i];
+                cmdval = wrCmds[i];
                 // Packs the most significant byte first: {0x12, 0x34} gives cmdLen 2, so 0x12 << 8
                 // plus 0x34 = 0x1234.
                 cmds += cmdval << (cmdLen - 1 - i) * 8;
@@ -349,7 +349,7 @@ namespace WinISP.BaseClass
             fixed (byte* pVdCmdPool = i2CCmdPool)
             {
                 //mnCmd_ISPMassProg = 0x92, mass program mode
-                _result = _HidMSTI2CBlock(_pDev, 0x92, (byte)_speed, (byte)_4kCnt, (uint)addr, 0x00, pVdCmdPool, (byte)(i2CCmdPool.Length));
+                _result = _HidMSTI2CBlock(_pDev, 0x92, (byte)_speed, _4kCnt, (uint)addr, 0x00, pVdCmdPool, (byte)i2CCmdPool.Length);
             }
             ISPDeviceCtrl.WriteLog("_HidMSTI2CBlock result : " + _result.ToString());
             if (_result != 0)

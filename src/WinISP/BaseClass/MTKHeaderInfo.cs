@@ -313,14 +313,12 @@ namespace WinISP.BaseClass
 
             using (FileStream fileStream = new FileStream(binaryFilePath, FileMode.Open, FileAccess.Read))
             {
-                // A negative offset from SeekOrigin.End puts the stream exactly 256 bytes before
-                // the end, so the header is always the last 256 bytes of the file.
-                long Offset = 0 - _HeaderSize;
-
                 // A file shorter than the header is not read at all.
                 if (fileStream.Length >= _HeaderSize)
                 {
-                    fileStream.Seek(Offset, SeekOrigin.End);
+                    // A negative offset from SeekOrigin.End puts the stream exactly 256 bytes
+                    // before the end, so the header is always the last 256 bytes of the file.
+                    fileStream.Seek(-_HeaderSize, SeekOrigin.End);
 
                     using (BinaryReader reader = new BinaryReader(fileStream))
                     {
@@ -342,14 +340,14 @@ namespace WinISP.BaseClass
             // all use 'm'.
             for (int k = 0; k < _HeaderSize; k++)
             {
-                arrTemp[k] =  (byte)(arrTemp[k] ^ "mstar".ToCharArray()[k % "mstar".Length]);
+                arrTemp[k] =  (byte)(arrTemp[k] ^ "mstar"[k % "mstar".Length]);
             }
 
             // Any mismatch in the 14 title characters clears the flag; the loop does not stop
             // early, but the outcome is the same.
             for (int j = 0; j < MTK_HEADER_TITLE.Length; j++)
             {
-                if (MTK_HEADER_TITLE.ToCharArray()[j] != arrTemp[j])//"MTK_RSA_HEADER"
+                if (MTK_HEADER_TITLE[j] != arrTemp[j])//"MTK_RSA_HEADER"
                     IsHasFileHeader = false;
             }
 
