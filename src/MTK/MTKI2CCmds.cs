@@ -62,11 +62,11 @@ namespace MTK
 
             if (_baseCnt == 0)
             {
-                long firstSecond = 0;
+                long frequency = 0;
 
-                QueryPerformanceFrequency(ref firstSecond);
+                QueryPerformanceFrequency(ref frequency);
 
-                _baseCnt = firstSecond / 1000000;
+                _baseCnt = frequency / 1000000;
             }
 
             // Spins until the counter passes start + us × ticks-per-microsecond. At 10 ticks per

@@ -176,9 +176,9 @@ namespace WinISP.BaseClass
             if (result != 0)
                 return false;
 
-            fixed (byte* tempPointer = wrCmds)
+            fixed (byte* pWrCmds = wrCmds)
             {
-                result = _i2cWriteFunc(_pDev, slvAddr, tempPointer, (ushort)wrCmds.Length);
+                result = _i2cWriteFunc(_pDev, slvAddr, pWrCmds, (ushort)wrCmds.Length);
             }
             if (result != 0)
                 return false;
@@ -219,10 +219,10 @@ namespace WinISP.BaseClass
                 cmds += cmdval << (cmdLen - 1 - i) * 8;
             }
 
-            fixed (byte* tempPointer = rdBuf)
+            fixed (byte* pRdBuf = rdBuf)
             {
                 // rdBuf.Length sets how many bytes are read into the pinned buffer.
-                result = _i2cReadFunc(_pDev, cmds, tempPointer, (ushort)rdBuf.Length);
+                result = _i2cReadFunc(_pDev, cmds, pRdBuf, (ushort)rdBuf.Length);
             }
             if (result != 0)
                 return false;
